@@ -125,7 +125,7 @@ public sealed class UpdateHost : IDisposable
     {
         var head = new StringBuilder();
         var one = new byte[1];
-        while (!head.ToString().EndsWith("\r\n\r\n"))
+        while (head.Length < 4 || head.ToString(head.Length - 4, 4) != "\r\n\r\n")
         {
             if (await stream.ReadAsync(one) == 0)
                 throw new IOException("Polaczenie zamkniete przed koncem naglowkow.");
