@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        this.TitleBar.MouseLeftButtonDown += (_, e) => DragMove();
+        TitleBar.MouseLeftButtonDown += (_, e) => DragMove();
         _updater.OnProgress += OnProgress;
         _updater.OnLog += OnLog;
 

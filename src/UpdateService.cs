@@ -27,8 +27,7 @@ public class UpdateService
     // ---------------- First-run config.otml bootstrap ----------------
 
     public Task<bool> EnsureFirstRunConfigAsync(CancellationToken ct) =>
-        ConfigOtmlInstaller.EnsureFirstRunConfigAsync(_http,
-            new Action<string>(Log), ct);
+        ConfigOtmlInstaller.EnsureFirstRunConfigAsync(_http, Log, ct);
 
     // ---------------- Main update flow ----------------
 
@@ -36,10 +35,10 @@ public class UpdateService
     {
         Directory.CreateDirectory(LauncherConfig.LauncherDataDir);
 
-        if (ClientLock.IsClientRunning(out var runningName))
+        if (ClientLock.IsClientRunning(out var details))
             throw new UpdateException(
                 "Klient Exilery jest juz uruchomiony.",
-                $"Zamknij go i uruchom launcher ponownie ({runningName}).");
+                $"Zamknij go i uruchom launcher ponownie ({details}).");
 
         Report(new Progress { Phase = "Sprawdzanie aktualizacji...", Percent = 0 });
         Log("Pobieram manifest z hosta...");
@@ -112,7 +111,7 @@ public class UpdateService
         string json;
         try
         {
-            // Dodatkowy query param omija ewentualne cache pośrednie.
+            // Dodatkowy query param omija ewentualne cache posrednie.
             var url = LauncherConfig.ManifestUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             LauncherConfig.RequireHttps(url);
             json = await _http.GetStringAsync(url, ct);
